@@ -581,6 +581,7 @@ namespace IxdeDor
                                 //don't hang around any longer. Our test is using the distinguished name
                                 //passed in by the caller.
                                 int count = 0;
+                                X509Certificate2 storeCertificate = null;
                                 StoreLocation storeLoc = StoreLocation.LocalMachine;
                                 // Only CURRENT_USER maps to CurrentUser. Every other value falls
                                 // back to LocalMachine.
@@ -591,7 +592,7 @@ namespace IxdeDor
                                 do
                                 {
                                     count++;
-                                    if (FindCert(storeLoc, distinguishedName.Name, X509FindType.FindBySubjectDistinguishedName) != null)
+                                    if ((storeCertificate = FindCert(storeLoc, distinguishedName.Name, X509FindType.FindBySubjectDistinguishedName)) != null)
                                     {
                                         //we got it
                                         break;
@@ -611,11 +612,12 @@ namespace IxdeDor
                                     }
                                     try
                                     {
-                                        // ToXmlString(true) asks for the private parameters. It
-                                        // throws if the key cannot be reached or exported, and
-                                        // that is turned into a MELRADEXException. The string
-                                        // itself is not used.
-                                        string xs = certificate.PrivateKey.ToXmlString(true);
+                                        // ToXmlString(true) asks for the private parameters of the
+                                        // store's copy, since certificate, made from the raw bytes,
+                                        // carries no key. It throws if the copy was not found or
+                                        // its key cannot be reached or exported, and that is turned
+                                        // into a MELRADEXException. The string itself is not used.
+                                        string xs = storeCertificate.PrivateKey.ToXmlString(true);
                                     }
                                     catch (Exception ex)
                                     {
