@@ -19,7 +19,7 @@ if (args.Length > 1)
 DateTime now = DateTime.UtcNow;
 X509Certificate2 created = CertificateCreator.CreateSelfSignCertificate(name, now, now.AddYears(1),
     CertificateCreator.CertStoreLocations.CERT_SYSTEM_STORE_CURRENT_USER, null);
-Console.WriteLine("Created: " + created.Subject + ", thumbprint " + created.Thumbprint);
+Console.WriteLine("Created: " + created.Subject + ", thumbprint " + created.Thumbprint + ", HasPrivateKey " + created.HasPrivateKey);
 
 Console.Write(CertificateCreator.ListCertificates(StoreLocation.CurrentUser));
 

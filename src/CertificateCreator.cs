@@ -601,6 +601,14 @@ namespace IxdeDor
                                 }
                                 while (count < 10);
 
+                                // The raw bytes above carry no key link. The store's copy of this same
+                                // certificate does, so it is what gets returned once it can be read.
+                                X509Certificate2Collection storeCopies = FindCerts(storeLoc, certificate.Thumbprint, X509FindType.FindByThumbprint);
+                                if (storeCopies != null && storeCopies.Count > 0)
+                                {
+                                    certificate = storeCopies[0];
+                                }
+
                                 // The private key check below runs only when the common layer is
                                 // initialized. Without it, the certificate is returned without
                                 // checking that its key can be read.
@@ -613,10 +621,10 @@ namespace IxdeDor
                                     try
                                     {
                                         // ToXmlString(true) asks for the private parameters of the
-                                        // store's copy, since certificate, made from the raw bytes,
-                                        // carries no key. It throws if the copy was not found or
-                                        // its key cannot be reached or exported, and that is turned
-                                        // into a MELRADEXException. The string itself is not used.
+                                        // store's copy that the loop above found. It throws if the
+                                        // copy was not found or its key cannot be reached or
+                                        // exported, and that is turned into a MELRADEXException.
+                                        // The string itself is not used.
                                         string xs = storeCertificate.PrivateKey.ToXmlString(true);
                                     }
                                     catch (Exception ex)

@@ -44,6 +44,7 @@ public class CertificateCreatorTests : IDisposable
         X509Certificate2 found = CertificateCreator.FindCert(StoreLocation.CurrentUser, Name("Created"), X509FindType.FindBySubjectDistinguishedName);
 
         Assert.Equal(created.Thumbprint, found.Thumbprint);
+        Assert.True(created.HasPrivateKey);
         Assert.True(found.HasPrivateKey);
         Assert.NotNull(found.GetRSAPrivateKey());
         Assert.Equal(Name("Created"), found.Subject);
