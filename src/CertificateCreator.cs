@@ -570,7 +570,7 @@ namespace IxdeDor
                                 CERT_CONTEXT certStructure = pStoreContext.ToStructure();
 
                                 //Marshall the managed object from the unmanaged memory context
-                                byte[] certData = new byte[(certStructure.cbCertEncoded - 1) + 1];
+                                byte[] certData = new byte[certStructure.cbCertEncoded];
                                 Marshal.Copy(certStructure.pbCertEncoded, certData, 0, (int)certStructure.cbCertEncoded);
 
                                 //createw the .net framework X509Certificate2 object from the raw data of the unmanaged structure
@@ -625,7 +625,7 @@ namespace IxdeDor
                                         // copy was not found or its key cannot be reached or
                                         // exported, and that is turned into a MELRADEXException.
                                         // The string itself is not used.
-                                        string xs = storeCertificate.PrivateKey.ToXmlString(true);
+                                        storeCertificate.PrivateKey.ToXmlString(true);
                                     }
                                     catch (Exception ex)
                                     {
@@ -681,9 +681,7 @@ namespace IxdeDor
         /// </summary>
         static private bool MELRADEX_IsWin7()
         {
-            OperatingSystem os = default(OperatingSystem);
-
-            os = Environment.OSVersion;
+            OperatingSystem os = Environment.OSVersion;
 
             // Every later version is grouped with Windows 7. That is why any major version above 6
             // returns true.
@@ -766,7 +764,6 @@ namespace IxdeDor
             System.Security.Cryptography.X509Certificates.X509Store objStore = null;
             // retVal stays null when no certificate matches, when none is currently valid, or when
             // any step throws.
-            retVal = null;
             try
             {
                 
@@ -788,10 +785,9 @@ namespace IxdeDor
                 if (certificatesINeed.Count > 0)
                 {
                     DateTime dteNow = DateTime.Now;
-                    DateTime dteMaxExpire = default(DateTime);
                     // DBDateZero is the starting point for the search for the latest NotAfter.
                     // Only certificates expiring after it can be chosen.
-                    dteMaxExpire = MELRADEXStdBaseLib.MELRADEXBase.DBDateZero;
+                    DateTime dteMaxExpire = MELRADEXStdBaseLib.MELRADEXBase.DBDateZero;
 
                     foreach (X509Certificate2 cert in certificatesINeed)
                     {
@@ -834,7 +830,6 @@ namespace IxdeDor
         {
             System.Security.Cryptography.X509Certificates.X509Certificate2Collection retVal = null;
             System.Security.Cryptography.X509Certificates.X509Store objStore = null;
-            retVal = null;
             try
             {
 
