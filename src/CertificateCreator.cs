@@ -574,7 +574,7 @@ namespace IxdeDor
                                 Marshal.Copy(certStructure.pbCertEncoded, certData, 0, (int)certStructure.cbCertEncoded);
 
                                 //createw the .net framework X509Certificate2 object from the raw data of the unmanaged structure
-                                certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certData);
+                                certificate = new X509Certificate2(certData);
 
                                 //It may take a second for the certificate to show up in the store - thus
                                 //at pkcert in the system, so we'll test it up to 10 times - if we find it we 
@@ -712,7 +712,7 @@ namespace IxdeDor
         /// <returns>X500DistinguishedName.Name property of matching certificates; enumerated by Crlf.</returns>
         static public string ListCertificates(StoreLocation StoreLocation)
         {
-            System.Text.StringBuilder csCommandText = new StringBuilder(4096);
+            StringBuilder csCommandText = new StringBuilder(4096);
             X509Store objStore = null;
             try
             {
@@ -760,8 +760,8 @@ namespace IxdeDor
         /// </summary>
         static public X509Certificate2 FindCert(StoreLocation StoreLocation,string MatchValue, X509FindType FindType)
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate2 retVal = null;
-            System.Security.Cryptography.X509Certificates.X509Store objStore = null;
+            X509Certificate2 retVal = null;
+            X509Store objStore = null;
             // retVal stays null when no certificate matches, when none is currently valid, or when
             // any step throws.
             try
@@ -773,8 +773,7 @@ namespace IxdeDor
                 objStore.Open(OpenFlags.OpenExistingOnly);
 
                 
-                System.Security.Cryptography.X509Certificates.X509Certificate2Collection
-                    certificatesINeed;
+                X509Certificate2Collection certificatesINeed;
                 // Passing false means the search also returns certificates that fail chain
                 // validation. Date checks are made separately below.
                 certificatesINeed
@@ -828,8 +827,8 @@ namespace IxdeDor
         /// </summary>
         static public X509Certificate2Collection FindCerts(StoreLocation StoreLocation,object MatchValue, X509FindType FindType)
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate2Collection retVal = null;
-            System.Security.Cryptography.X509Certificates.X509Store objStore = null;
+            X509Certificate2Collection retVal = null;
+            X509Store objStore = null;
             try
             {
 
