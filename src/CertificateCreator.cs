@@ -393,10 +393,9 @@ namespace IxdeDor
                 {
                     SafeCryptKeyHandle hKey = new SafeCryptKeyHandle(IntPtr.Zero);
                     // In CryptoAPI the upper 16 bits of these flags give the key length in bits,
-                    // so 0x0800 means 2048. The low bit equals CRYPT_EXPORTABLE, which lets the
-                    // private key be exported later. AT_KEYEXCHANGE must match
-                    // keyProvInfo.dwKeySpec.
-                    if (!CryptGenKey(hProv, (int)AT_KEYEXCHANGE, 0x08000001, ref hKey))
+                    // so 0x0800 means 2048. CRYPT_EXPORTABLE lets the private key be exported
+                    // later. AT_KEYEXCHANGE must match keyProvInfo.dwKeySpec.
+                    if (!CryptGenKey(hProv, (int)AT_KEYEXCHANGE, 0x08000000 | (int)CRYPT_EXPORTABLE, ref hKey))
                     {
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
