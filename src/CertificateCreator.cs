@@ -711,7 +711,7 @@ namespace IxdeDor
         /// <returns>X500DistinguishedName.Name property of matching certificates; enumerated by Crlf.</returns>
         static public string ListCertificates(StoreLocation StoreLocation)
         {
-            StringBuilder csCommandText = new StringBuilder(4096);
+            StringBuilder listText = new StringBuilder(4096);
             X509Store objStore = null;
             try
             {
@@ -726,13 +726,13 @@ namespace IxdeDor
                 X509Certificate2Collection certificatesINeed = objStore.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
 
                 // The first line holds the count, and each following line holds one subject.
-                csCommandText.AppendLine( "Number of certificates: " + certificatesINeed.Count.ToString() );
+                listText.AppendLine( "Number of certificates: " + certificatesINeed.Count.ToString() );
 
                 foreach (X509Certificate2 cert in certificatesINeed)
                 {
                     X500DistinguishedName d = new X500DistinguishedName(cert.SubjectName);
 
-                    csCommandText.AppendLine("X500DistinguishedName: " + d.Name);
+                    listText.AppendLine("X500DistinguishedName: " + d.Name);
                     // Reset releases the native resources each certificate holds once its name has
                     // been read.
                     cert.Reset();
@@ -750,7 +750,7 @@ namespace IxdeDor
                 }
             }
 
-            return csCommandText.ToString();
+            return listText.ToString();
 
         }
 
